@@ -26,12 +26,12 @@ public sealed class ResumeMetadataTests
     [InlineData(13, 20)]
     [InlineData(0, 20)]
     [InlineData(-1, 20)]
-    [InlineData(1, 8)]
+    [InlineData(1, 5)]
     public void MalformedTailComesBackWhole(long declared, int tailLength)
     {
-        var tail = new byte[tailLength];
+        var tail = new byte[Math.Max(tailLength, 8)];
         BinaryPrimitives.WriteInt64LittleEndian(tail, declared);
 
-        Assert.Equal((0, tailLength), ResumeMetadata.Unpack(tail));
+        Assert.Equal((0, tailLength), ResumeMetadata.Unpack(tail.AsSpan(0, tailLength)));
     }
 }
