@@ -169,9 +169,5 @@ internal sealed class ProgressOutbox
     }
 
     //Total is the written byte count after this block.
-    private readonly record struct LiveBlock(long Total, Memory<byte> Data)
-    {
-        public long Total { get; init; } = Total;
-        public Memory<byte> Data { get; init; } = Data;
-    }
+    private readonly record struct LiveBlock(long Total, Memory<byte> Data);
 }
